@@ -12,14 +12,14 @@ namespace JaldaBex
     internal sealed partial class Panel : Form
     {
         async void DisableClick(object sender, EventArgs e) { if(MessageBox.Show(this, "Geçit durdurulsun mu? Kurum dışındaki bağlantılar kesilir. Yerel ağ çalışmaya devam eder.", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return; await Run("disable", new{}, "Geçit durduruldu."); }
-        async void ExportClick(object sender, EventArgs e) { await SaveCommand("export", "Kurum bağlantısı|*.pmconn", "EvviTro-Kurum-Baglantisi.pmconn", "Bağlantı dosyası kaydedildi. İlk dış bilgisayarda dosyayı seçebilirsiniz. Aynı ağdaki sonraki PC’ler geçidi otomatik bulur."); }
+        async void ExportClick(object sender, EventArgs e) { await Export("export", "Kurum bağlantısı|*.pmconn", "EvviTro-Kurum-Baglantisi.pmconn", "Bağlantı dosyası kaydedildi. İlk dış bilgisayarda dosyayı seçebilirsiniz. Aynı ağdaki sonraki PC’ler geçidi otomatik bulur."); }
         async void SaveEnrollmentClick(object sender, EventArgs e) { await SaveEnrollment(false); }
         async void RemoveEnrollmentClick(object sender, EventArgs e) { await SaveEnrollment(true); }
         async void ApproveClick(object sender, EventArgs e) { await Decide(true); }
         async void RejectClick(object sender, EventArgs e) { await Decide(false); }
-        async void ForgetClick(object sender, EventArgs e) { await ForgetDevice(); }
-        async void StartServiceClick(object sender, EventArgs e) { await ControlService(true); }
-        async void StopServiceClick(object sender, EventArgs e) { await ControlService(false); }
+        async void ForgetClick(object sender, EventArgs e) { await Forget(); }
+        async void StartServiceClick(object sender, EventArgs e) { await Toggle(true); }
+        async void StopServiceClick(object sender, EventArgs e) { await Toggle(false); }
         /// <summary>
         /// Skips the tick while another command holds busy, so polling never overlaps a command.
         /// </summary>
@@ -44,7 +44,7 @@ namespace JaldaBex
         /// <summary>
         /// Only a rejection asks for confirmation. An empty request id does nothing.
         /// </summary>
-        async Task Decide(bool allow) { if(busy) return; string deviceId = requests.Text; if(String.IsNullOrWhiteSpace(deviceId)) return; if(!allow && MessageBox.Show(this, deviceId + " isteği reddedilsin mi?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return; await Run(allow ? "approve" : "reject", new{deviceId=deviceId}, allow ? "İstek onaylandı." : "İstek reddedildi."); }
+        async Task DecideRequest(bool allow) { if(busy) return; string deviceId = requests.Text; if(String.IsNullOrWhiteSpace(deviceId)) return; if(!allow && MessageBox.Show(this, deviceId + " isteği reddedilsin mi?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return; await Run(allow ? "approve" : "reject", new{deviceId=deviceId}, allow ? "İstek onaylandı." : "İstek reddedildi."); }
         /// <summary>
         /// Removal sends an empty password with remove=true. Because Run catches errors, both
         /// fields are cleared even when saving fails.

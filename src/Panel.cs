@@ -155,13 +155,13 @@ namespace JaldaBex
             LabelAt(page,"Yedek parolası · En az 12 karakter",24,200,435,25,10,true,navy);LabelAt(page,"Parolayı tekrar girin (yeni yedek için)",484,200,435,25,10,true,navy);
             backupPassword=Input(page,"",24,232,435);backupPassword.UseSystemPasswordChar=true;backupPassword.MaxLength=128;backupConfirm=Input(page,"",484,232,435);backupConfirm.UseSystemPasswordChar=true;backupConfirm.MaxLength=128;
             // A new backup sends both password fields; restore sends only the password.
-            backupCreate=ButtonAt(page,"Şifreli yedek al",24,289,435,43,true);backupCreate.Click+=async(s,e)=>await Run("backup",new{password=backupPassword.Text,confirmation=backupConfirm.Text},"Şifreli yedek kaydetmeyi seçin.");
-            backupRestore=ButtonAt(page,"Yedeği geri yükle",484,289,435,43,false);backupRestore.Click+=async(s,e)=>await Run("restore-backup",new{password=backupPassword.Text},"Geri yüklenecek yedeği seçin.");
+            backupCreate=ButtonAt(page,"Şifreli yedek al",24,289,435,43,true);backupCreate.Click+=async(s,e)=>await ExportBackup(false);
+            backupRestore=ButtonAt(page,"Yedeği geri yükle",484,289,435,43,false);backupRestore.Click+=async(s,e)=>await Restore();
             LabelAt(page,"Başka sunucuya taşıma",24,365,900,32,16,true,navy);
             LabelAt(page,"1. Yeni sunucuda geçidi kurun; kuruma katılmadan hedef isteğini kaydedin.\n2. Eski sunucuda bu isteği seçip taşıma yedeği oluşturun.\n3. Yeni sunucuda şifreli yedeği geri yükleyin; aynı dış IP/portu yeni sunucuya yönlendirin.",24,411,900,92,10,false,blue);
-            moveRequest=ButtonAt(page,"Yeni sunucu: hedef isteğini kaydet",24,520,895,43,false);moveRequest.Click+=async(s,e)=>await SaveCommand("save-migration-request","İmzalı isteği kaydet|*.json","EvviTro-hedef-istek.json","Geçit Kurulum Dosyanızı seçin.");
-            moveExport=ButtonAt(page,"Eski sunucu: isteği seç ve taşıma yedeği oluştur",24,578,895,43,true);moveExport.Click+=async(s,e)=>await SaveCommand("export-migration","Taşıma yedeğini kaydet|*.pmgmove","EvviTro.pmgmove","İmzalı hedef isteğini kaydedin.");
-            moveDownload=ButtonAt(page,"Hazır taşıma yedeğini yeniden kaydet",24,636,895,43,false);moveDownload.Click+=async(s,e)=>await SaveCommand("download-migration","Taşıma yedeğini kaydet|*.pmgmove","EvviTro.pmgmove","Hazır taşıma yedeğini kaydedin.");
+            moveRequest=ButtonAt(page,"Yeni sunucu: hedef isteğini kaydet",24,520,895,43,false);moveRequest.Click+=async(s,e)=>await SaveMoveRequest();
+            moveExport=ButtonAt(page,"Eski sunucu: isteği seç ve taşıma yedeği oluştur",24,578,895,43,true);moveExport.Click+=async(s,e)=>await ExportBackup(true);
+            moveDownload=ButtonAt(page,"Hazır taşıma yedeğini yeniden kaydet",24,636,895,43,false);moveDownload.Click+=async(s,e)=>await DownloadBackup();
             LabelAt(page,"Taşıma yedeği yalnız seçilen hedef sunucuda kullanılabilir. Yedek hazır olduğunda eski geçit kalıcı olarak devre dışı kalır; yeniden başlatmak eski geçidi açmaz. Taşıma öncesi uygun bakım zamanını seçin. Parolayı güvenli yerde saklayın; unutulursa yedek açılamaz.",24,704,900,90,10,false,blue);
             LabelAt(page,"Normal yedek aynı sunucuya geri yüklenir. Başka sunucu için hedef istekli taşıma akışını kullanın. Azami şifreli yedek 256 MB; tek veritabanı 128 MB. Yanlış parola veya bozuk dosya mevcut ayarları değiştirmez.",24,812,900,66,9,false,blue);
         }

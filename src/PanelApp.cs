@@ -15,6 +15,19 @@ namespace JaldaBex
         /// </summary>
         Dictionary<string,object> current = new Dictionary<string,object>();
         readonly bool sample;
+        Label headline, detail, health, operation, notice, enrollmentStatus, pushStatus, mediaStatus, autoStatus, backupStatus;
+        TextBox address, endpoint, port, enrollmentPassword, enrollmentConfirm, mediaPort, mediaMin, mediaMax, logs, autoFolder, autoPassword, autoConfirm, backupPassword, backupConfirm, requests, allowed;
+        Button join, request, authorize, start, stop, export, enrollmentSave, enrollmentRemove, approveDevice, revokeDevice, forgetDevice, serviceStart, serviceStop, autoChoose, autoSave, autoRun, backupCreate, backupRestore, moveRequest, moveExport, moveDownload;
+        CheckBox pushEnabled, mediaEnabled, showArchived, autoEnabled, startup;
+        DataGridView devices;
+        DateTimePicker autoTime;
+        ComboBox autoKeep;
+        Timer timer;
+        /// <summary>
+        /// busy is set while a command runs. The loaded flags make Render copy the service's
+        /// settings into the inputs only once.
+        /// </summary>
+        bool busy, loaded, pushLoaded, mediaLoaded, autoLoaded;
         internal Panel(bool preview){
             sample = preview;
             // Every bounds value below is in pixels designed at 96 DPI. With AutoScaleMode.Dpi
@@ -32,7 +45,7 @@ namespace JaldaBex
             var bottom=new System.Windows.Forms.Panel{Dock=DockStyle.Bottom,Height=55,BackColor=Color.White}; Controls.Add(bottom);
             health=LabelAt(bottom,"Hizmet durumu kontrol ediliyor…",28,15,620,28,10F,true,blue);
             operation=LabelAt(bottom,"",660,15,192,28,9F,false,blue);operation.Name="OperationStatus";
-            var refresh=ButtonAt(bottom,"Yenile",860,8,130,36,false); refresh.Click+=async(s,e)=>await Refresh();
+            var refresh=ButtonAt(bottom,"Yenile",860,8,130,36,false); refresh.Click+=RefreshClicked;
             // The header and footer are added before the tab control, so without BringToFront the
             // fill-docked tabs would be laid out first and take the whole client area under both
             // bars. Moving the tabs to the front of the z-order makes them fill only the space the
@@ -49,8 +62,8 @@ namespace JaldaBex
             LabelAt(push,"Android anlık bildirimleri",24,26,900,35,18F,true,navy);
             LabelAt(push,"Telefonlarda sürekli bağlantı kartı olmadan mesaj ve arama bildirimi alınabilir. Mesaj içeriği kurum geçidinde kalır; FCM yalnız telefonu uyandırır.",24,76,900,72,11F,false,blue);
             pushEnabled=new CheckBox{Text="FCM mobil bildirimlerini etkinleştir",Left=24,Top=170,Width=800,Height=34,Font=new Font("Segoe UI",11F)}; push.Controls.Add(pushEnabled);
-            var choosePush=ButtonAt(push,"FCM hizmet hesabı dosyasını seç",24,232,440,44,true); choosePush.Click+=async(s,e)=>await ChoosePushAccount();
-            var applyPush=ButtonAt(push,"Ayarı uygula",482,232,260,44,false); applyPush.Click+=async(s,e)=>await ApplyPush();
+            var choosePush=ButtonAt(push,"FCM hizmet hesabı dosyasını seç",24,232,440,44,true); choosePush.Click+=ImportPushClicked;
+            var applyPush=ButtonAt(push,"Ayarı uygula",482,232,260,44,false); applyPush.Click+=SavePushOptions;
             pushStatus=LabelAt(push,"FCM yapılandırılmamış",24,314,900,90,11F,true,blue);
             LabelAt(push,"Android uygulaması ve hizmet hesabı aynı Firebase projesine ait olmalıdır. Telefon eşleştirmesi değişmez. FCM kapalıysa uygulama mevcut bağlantı yöntemini kullanır.",24,430,900,90,11F,false,blue);
             LabelAt(media,"Sesli ve görüntülü görüşmeler",24,26,900,35,18F,true,navy);
@@ -61,26 +74,26 @@ namespace JaldaBex
             LabelAt(media,"Medya UDP port aralığı",24,298,600,26,11F,true,blue);
             mediaMin=Input(media,"44500",24,331,260);
             mediaMax=Input(media,"44599",307,331,260);
-            var applyMedia=ButtonAt(media,"Ayarları uygula",24,400,310,44,true); applyMedia.Click+=async(s,e)=>await ApplyMedia();
+            var applyMedia=ButtonAt(media,"Ayarları uygula",24,400,310,44,true); applyMedia.Click+=SaveMediaOptions;
             mediaStatus=LabelAt(media,"Görüşme medyası kapalı",24,470,900,50,11F,true,blue);
             var service=Page(tabs,"Hizmet ve kayıtlar");
             var guide=Page(tabs,"Kurulum rehberi");
             LabelAt(connection,"Kuruma katılım",24,22,860,30,15F,true,navy);
             LabelAt(connection,"Kurum ağındaki lisanslı bir EvviTro bilgisayarının yerel IP adresiyle bağlanabilirsiniz.",24,60,930,46,10F,false,blue);
             address=Input(connection,"",24,109,620);
-            join=ButtonAt(connection,"Kurum ağına katıl",664,107,280,42,true); join.Click+=async(s,e)=>await Join();
+            join=ButtonAt(connection,"Kurum ağına katıl",664,107,280,42,true); join.Click+=JoinAuthority;
             notice=LabelAt(connection,"Henüz kurum ağına katılmadı.",24,166,920,47,10F,true,blue);
-            request=ButtonAt(connection,"1  Yetki isteğini kaydet",24,224,440,42,false); request.Click+=async(s,e)=>await SaveRequest();
-            authorize=ButtonAt(connection,"2  Yönetici yetki dosyasını seç",484,224,460,42,false); authorize.Click+=async(s,e)=>await ChooseGrant();
+            request=ButtonAt(connection,"1  Yetki isteğini kaydet",24,224,440,42,false); request.Click+=SaveRequestClicked;
+            authorize=ButtonAt(connection,"2  Yönetici yetki dosyasını seç",484,224,460,42,false); authorize.Click+=ImportAuthorityClicked;
             var separator=new System.Windows.Forms.Panel{BackColor=Color.FromArgb(215,227,239),Bounds=new Rectangle(24,287,920,1)}; connection.Controls.Add(separator);
             LabelAt(connection,"Dış bağlantı",24,304,860,30,15F,true,navy);
             LabelAt(connection,"Kurumun sabit IP / alan adı ve dış portu",24,345,650,26,10F,false,blue);
             LabelAt(connection,"Sunucuda dinleme portu",694,345,250,26,10F,false,blue);
             endpoint=Input(connection,"https://gecit.kurum.gov.tr:44443",24,376,650);
             port=Input(connection,"44443",694,376,250);
-            start=ButtonAt(connection,"Ayarları uygula ve geçidi başlat",24,435,440,44,true); start.Click+=async(s,e)=>await StartGateway();
-            stop=ButtonAt(connection,"Geçidi durdur",484,435,200,44,false); stop.Click+=async(s,e)=>await StopGateway();
-            export=ButtonAt(connection,"Bağlantı dosyası oluştur",704,435,240,44,false); export.Click+=async(s,e)=>await ExportConnection();
+            start=ButtonAt(connection,"Ayarları uygula ve geçidi başlat",24,435,440,44,true); start.Click+=EnableDevice;
+            stop=ButtonAt(connection,"Geçidi durdur",484,435,200,44,false); stop.Click+=DisableClick;
+            export=ButtonAt(connection,"Bağlantı dosyası oluştur",704,435,240,44,false); export.Click+=ExportClick;
             LabelAt(connection,"EvviTro ve geçit aynı PC’de çalışabilir. Yerel portlar otomatik ayrılır: istemci 4311, geçit 4315.",24,498,920,52,10F,false,blue);
             // The last label ends near y=518, which can pass the page height at the minimum window
             // size. AutoScroll keeps the lower content reachable.
@@ -94,8 +107,8 @@ namespace JaldaBex
             enrollmentPassword=Input(enrollment,"",24,238,440);enrollmentPassword.UseSystemPasswordChar=true;enrollmentPassword.MaxLength=128;enrollmentPassword.Name="EnrollmentPassword";
             LabelAt(enrollment,"Parola tekrarı",24,292,440,28,11F,true,navy);
             enrollmentConfirm=Input(enrollment,"",24,328,440);enrollmentConfirm.UseSystemPasswordChar=true;enrollmentConfirm.MaxLength=128;enrollmentConfirm.Name="EnrollmentConfirm";
-            enrollmentSave=ButtonAt(enrollment,"Katılım parolasını kaydet",24,390,440,44,true);enrollmentSave.Name="SaveEnrollment";enrollmentSave.Click+=async(s,e)=>await SaveEnrollment();
-            enrollmentRemove=ButtonAt(enrollment,"Katılım parolasını kaldır",484,390,440,44,false);enrollmentRemove.Name="RemoveEnrollment";enrollmentRemove.Click+=async(s,e)=>await RemoveEnrollment();
+            enrollmentSave=ButtonAt(enrollment,"Katılım parolasını kaydet",24,390,440,44,true);enrollmentSave.Name="SaveEnrollment";enrollmentSave.Click+=SaveEnrollmentClick;
+            enrollmentRemove=ButtonAt(enrollment,"Katılım parolasını kaldır",484,390,440,44,false);enrollmentRemove.Name="RemoveEnrollment";enrollmentRemove.Click+=RemoveEnrollmentClick;
             LabelAt(enrollment,"Parolayı değiştirmek mevcut cihazların onaylarını kaldırmaz. Parola kaldırıldığında yeni dış cihazlar yönetici onayı bekler.",24,464,920,54,11F,false,blue);
             // Row 0 is a fixed 110 px header and row 2 is a fixed 70 px action bar. Only the grid
             // in row 1 grows or shrinks with the window.
@@ -126,16 +139,16 @@ namespace JaldaBex
             var approvalActions=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Padding=new Padding(0,12,0,0)}; approvalLayout.Controls.Add(approvalActions,0,2);
             // Inside a FlowLayoutPanel the 0,0 positions are ignored. The buttons are placed left
             // to right in the order they are added, followed by the checkbox.
-            approveDevice=ButtonAt(approvalActions,"Seçili cihazı onayla",0,0,290,44,true);approveDevice.Name="ApproveDevice";approveDevice.Click+=async(s,e)=>await ApproveSelectedDevice();
-            revokeDevice=ButtonAt(approvalActions,"Erişimi kaldır",0,0,230,44,false);revokeDevice.Name="RevokeDevice";revokeDevice.ForeColor=Color.FromArgb(170,39,63);revokeDevice.Click+=async(s,e)=>await RevokeSelectedDevice();
-            forgetDevice=ButtonAt(approvalActions,"Listeden temizle",0,0,200,44,false);forgetDevice.Name="ForgetDevice";forgetDevice.Click+=async(s,e)=>await ForgetSelectedDevice();
+            approveDevice=ButtonAt(approvalActions,"Seçili cihazı onayla",0,0,290,44,true);approveDevice.Name="ApproveDevice";approveDevice.Click+=ApproveClick;
+            revokeDevice=ButtonAt(approvalActions,"Erişimi kaldır",0,0,230,44,false);revokeDevice.Name="RevokeDevice";revokeDevice.ForeColor=Color.FromArgb(170,39,63);revokeDevice.Click+=RejectClick;
+            forgetDevice=ButtonAt(approvalActions,"Listeden temizle",0,0,200,44,false);forgetDevice.Name="ForgetDevice";forgetDevice.Click+=ForgetClick;
             showArchived=new CheckBox{Text="Temizlenenleri göster",AutoSize=true,Margin=new Padding(12,12,0,0)}; approvalActions.Controls.Add(showArchived);
             showArchived.CheckedChanged+=delegate{Render();};
             devices.SelectionChanged+=delegate{UpdateDeviceActions();};
             LabelAt(service,"Windows hizmeti",24,22,900,32,16F,true,navy);
             LabelAt(service,"Hizmet Windows ile otomatik başlar. Panelin açık kalması gerekmez.",24,64,920,36,10F,false,blue);
-            serviceStart=ButtonAt(service,"Hizmeti başlat",24,117,260,42,true);serviceStart.Click+=async(s,e)=>await StartService();
-            serviceStop=ButtonAt(service,"Hizmeti durdur",304,117,260,42,false);serviceStop.Click+=async(s,e)=>await StopService();
+            serviceStart=ButtonAt(service,"Hizmeti başlat",24,117,260,42,true);serviceStart.Click+=StartServiceClick;
+            serviceStop=ButtonAt(service,"Hizmeti durdur",304,117,260,42,false);serviceStop.Click+=StopServiceClick;
             // Clipboard.SetText throws on an empty string, so copying only happens when the log
             // has text.
             var copyLog=ButtonAt(service,"Tanı kaydını kopyala",584,117,360,42,false);copyLog.Click+=delegate{if(logs.Text.Length>0)Clipboard.SetText(logs.Text);};
@@ -149,10 +162,10 @@ namespace JaldaBex
             // This is a Windows Forms timer, so Tick runs on the UI thread and can touch controls
             // directly. It is created here but not started.
             timer=new Timer{Interval=3500};
-            timer.Tick+=async(s,e)=>await PollStatus();
+            timer.Tick+=TimerTick;
             // Initial loading waits for Shown because the constructor cannot await. This also lets
             // the window appear before any status is fetched.
-            Shown+=async(s,e)=>await LoadInitialState();
+            Shown+=PanelLoad;
             // Stopping the timer on close keeps Tick from polling against a form that is already
             // closed.
             FormClosed+=delegate{timer.Stop();};
