@@ -107,7 +107,7 @@ namespace JaldaBex
                         // Each netsh command gets 10 seconds. A hung process is killed before the
                         // error is thrown.
                         if (!process.WaitForExit(10000)) { process.Kill(); throw new IOException("Geçit çalışıyor, fakat Windows güvenlik duvarı kuralı tamamlanamadı."); }
-                        if (process.ExitCode != 0) throw new IOException("Geçit çalışıyor, fakat Windows güvenlik duvarı kuralı uygulanamadı. Kurum politikasını kontrol edin.");
+                        if (command.Contains("add rule") && process.ExitCode != 0) throw new IOException("Geçit çalışıyor, fakat Windows güvenlik duvarı kuralı uygulanamadı. Kurum politikasını kontrol edin.");
                     }
                 }
             });
