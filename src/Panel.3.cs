@@ -35,7 +35,7 @@ namespace JaldaBex
         /// Shows errors in a message box instead of rethrowing them, and always clears busy
         /// afterwards. An empty message skips the success box.
         /// </summary>
-        async Task Run(string name, object data, string message) { if(busy) return; busy = true; try { await Call(name, data); if(!String.IsNullOrEmpty(message)) MessageBox.Show(this, message, Text); await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); } finally { busy = false; } }
+        async Task Run(string name, object data, string message) { if(busy) return; busy = true; try { await Call(name, data); if(!String.IsNullOrEmpty(message)) MessageBox.Show(this, message, Text); busy = false; await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); } finally { busy = false; } }
         /// <summary>
         /// In sample mode the service is never contacted. Device actions and backup status are
         /// redrawn in finally, whether or not the status call worked.
