@@ -24,6 +24,7 @@ namespace JaldaBex.Tests
     /// </summary>
     sealed class Ui : IDisposable
     {
+        internal const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         internal const string Licensed = "{\"licensed\":true,\"institution\":\"Deneme Kurumu\"}";
         internal const string Authorized = "{\"licensed\":true,\"authorized\":true,\"institution\":\"Deneme Kurumu\"}";
         internal static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JaldaBex.exe");
@@ -84,7 +85,7 @@ namespace JaldaBex.Tests
 
         internal string Rules() { return System.IO.File.Exists(File("netsh.rules")) ? System.IO.File.ReadAllText(File("netsh.rules")) : ""; }
 
-        internal T Get<T>(string field) { return (T)typeof(Panel).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Panel); }
+        internal T Get<T>(string field) { return (T)typeof(Panel).GetField(field, Private).GetValue(Panel); }
 
         internal string Text(string field) { return Get<Control>(field).Text; }
 
@@ -145,7 +146,7 @@ namespace JaldaBex.Tests
 
         internal async Task Idle()
         {
-            var busy = typeof(Panel).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
+            var busy = typeof(Panel).GetField("busy", Private);
             for (int i = 0; (bool)busy.GetValue(Panel); i++)
             {
                 if (i > 3000) throw new TimeoutException("The panel stayed busy.");
@@ -169,8 +170,8 @@ namespace JaldaBex.Tests
                 var type = form.GetType();
                 if (type.Name == "MessageBoxForm")
                 {
-                    Said.Add((string)type.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
-                    bool question = (MessageBoxButtons)type.GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form) == MessageBoxButtons.YesNo;
+                    Said.Add((string)type.GetField("msgbox_text", Private).GetValue(form));
+                    bool question = (MessageBoxButtons)type.GetField("msgbox_buttons", Private).GetValue(form) == MessageBoxButtons.YesNo;
                     form.DialogResult = !question ? DialogResult.OK : Answers.Count > 0 && Answers.Peek() is DialogResult ? (DialogResult)Answers.Dequeue() : DialogResult.Yes;
                     continue;
                 }
@@ -179,7 +180,7 @@ namespace JaldaBex.Tests
                 var tree = All(form).OfType<TreeView>().FirstOrDefault();
                 if (tree != null) tree.GetType().GetProperty("SelectedPath", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(tree, path);
                 else All(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-                All(form).OfType<Button>().First(b => new[] { "&Save", "&Open", "OK" }.Contains(b.Text)).PerformClick();
+                All(form).OfType<Button>().First(b => new[] { "Save", "Open", "OK" }.Contains(b.Text)).PerformClick();
             }
         }
 
