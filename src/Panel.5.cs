@@ -172,8 +172,9 @@ namespace JaldaBex
                     Dictionary<string,object> prepared=await Call("backup-prepare",new{fileName=stagedName,password=pass});
                     if(!Wire.Flag(prepared,"prepared"))throw new IOException("Geri yükleme hazırlanamadı.");
                     await RestartAfterMaintenance();
-                    // Reads current, the status the form holds, after the restart. The restore
-                    // counts as failed unless lastRestore carries an ok flag.
+                    // Reads the status afresh after the restart. The restore counts as failed
+                    // unless lastRestore carries an ok flag.
+                    current=await Call("status",new{});
                     Dictionary<string,object> status=Wire.Obj(current.ContainsKey("maintenance")?current["maintenance"]:null);
                     Dictionary<string,object> verified=Wire.Obj(status.ContainsKey("lastRestore")?status["lastRestore"]:null);
                     if(!Wire.Flag(verified,"ok"))throw new IOException("Geri yükleme doğrulanamadı. Önceki dosyalar geri alınmış olabilir; hizmet günlüklerini kontrol edin.");
