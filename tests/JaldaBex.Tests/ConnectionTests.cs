@@ -12,7 +12,7 @@ namespace JaldaBex.Tests
     {
         internal static Dictionary<string, object> Status() { return Wire.Obj(Wire.Obj(Wire.Json.DeserializeObject(Wire.Call("status", new { })))["result"]); }
 
-        internal static string Enabled(int port) { return Ui.Authorized.TrimEnd('}') + ",\"enabled\":true,\"settings\":{\"endpoint\":\"https://gecit.deneme.example:" + port + "\",\"port\":" + port + "}}"; }
+        internal static string Enabled(int port, string more = "") { return Ui.Authorized.TrimEnd('}') + ",\"enabled\":true,\"settings\":{\"endpoint\":\"https://gecit.deneme.example:" + port + "\",\"port\":" + port + "}" + more + "}"; }
 
         [Fact]
         public void JoinShowsTheRefusal()

@@ -17,9 +17,9 @@ namespace JaldaBex.Tests
         {
             using (var ui = new Ui())
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
+                ui.Stop();
+                var listener = new TcpListener(IPAddress.Loopback, int.Parse(Wire.Port));
                 listener.Start();
-                Wire.Port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
                 var size = Size.Empty;
                 ui.Run(async () =>
                 {

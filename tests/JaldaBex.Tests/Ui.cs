@@ -41,14 +41,23 @@ namespace JaldaBex.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
+        readonly string port = FreePort().ToString();
+
         internal Ui(string state = null)
         {
-            Wire.Data = Data;
-            Wire.Port = FreePort().ToString();
-            Environment.SetEnvironmentVariable("NETSH_RULES", File("netsh.rules"));
-            Environment.SetEnvironmentVariable("SC_STATE", File("sc"));
             if (state != null) System.IO.File.WriteAllText(File("gateway-state.json"), state);
             Start();
+        }
+
+        /// <summary>
+        /// Points the program at this gateway.
+        /// </summary>
+        internal void Use()
+        {
+            Wire.Data = Data;
+            Wire.Port = port;
+            Environment.SetEnvironmentVariable("NETSH_RULES", File("netsh.rules"));
+            Environment.SetEnvironmentVariable("SC_STATE", File("sc"));
         }
 
         internal string File(string name) { return Path.Combine(Data, name); }
@@ -64,6 +73,7 @@ namespace JaldaBex.Tests
 
         internal void Start()
         {
+            Use();
             engine = new Engine();
             engine.Start();
             Answering();
@@ -111,6 +121,7 @@ namespace JaldaBex.Tests
         {
             Exception failure = null;
             var done = new ManualResetEventSlim();
+            Use();
             loop.Post(delegate
             {
                 SynchronizationContext.SetSynchronizationContext(loop);
@@ -128,7 +139,7 @@ namespace JaldaBex.Tests
                 };
                 Panel.Show();
             }, null);
-            Assert.True(done.Wait(TimeSpan.FromMinutes(4)), "The panel did not finish.");
+            Assert.True(done.Wait(TimeSpan.FromMinutes(1)), "The panel did not finish after: " + string.Join(" | ", Said));
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
@@ -177,8 +188,8 @@ namespace JaldaBex.Tests
                 }
                 var path = Answers.Count > 0 ? Answers.Dequeue() as string : null;
                 if (path == null) { form.DialogResult = DialogResult.Cancel; continue; }
-                var tree = All(form).OfType<TreeView>().FirstOrDefault();
-                if (tree != null) tree.GetType().GetProperty("SelectedPath", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(tree, path);
+                var dialog = type.GetField("owner", Private).GetValue(form);
+                if (dialog is FolderBrowserDialog) typeof(FolderBrowserDialog).GetField("selectedPath", Private).SetValue(dialog, path);
                 else All(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
                 All(form).OfType<Button>().First(b => new[] { "Save", "Open", "OK" }.Contains(b.Text)).PerformClick();
             }
