@@ -15,8 +15,6 @@ namespace JaldaBex.Tests
 
         static void Passwords(Ui ui, string password, string confirmation) { ui.Type("backupPassword", password); ui.Type("backupConfirm", confirmation); }
 
-        static Dictionary<string, object> Call(string name, object data) { return Wire.Obj(Wire.Obj(Wire.Json.DeserializeObject(Wire.Call(name, data)))["result"]); }
-
         [Fact]
         public void BackupIsSavedAndTheGatewayRestarts()
         {
@@ -42,26 +40,27 @@ namespace JaldaBex.Tests
             int port = Ui.FreePort();
             using (var ui = new Ui(ConnectionTests.Enabled(port, ",\"devices\":{\"a\":{\"id\":\"a\",\"state\":\"pending\"}}")))
             {
-                File.Copy(Path.Combine(ui.Data, "maintenance", Wire.Str(Call("backup-export", new { password = Password, mode = "backup" }), "file")), ui.File("yedek.pmgbak"));
+                File.Copy(Path.Combine(ui.Data, "maintenance", Wire.Str(Ui.Call("backup-export", new { password = Password, mode = "backup" }), "file")), ui.File("yedek.pmgbak"));
                 Thread.Sleep(3000);
                 Ui.Answering();
-                Call("enable", new { endpoint = "https://baska.example", port = Ui.FreePort() });
-                Call("decide", new { id = "a", approved = true });
+                Ui.Call("enable", new { endpoint = "https://baska.example", port = Ui.FreePort() });
+                Ui.Call("decide", new { id = "a", approved = true });
                 ui.Run(async () =>
                 {
                     foreach (var password in new[] { Password + "x", Password })
                     {
+                        Assert.NotEqual(port, Wire.Int(Wire.Obj(Ui.Call("status")["settings"]), "port"));
                         Passwords(ui, password, "");
                         ui.Answers.Enqueue(ui.File("yedek.pmgbak"));
                         await ui.Click("Yedeği geri yükle");
                     }
                     Assert.Equal("Yedek açılamadı: parola yanlış veya dosya bozuk.", ui.Said[1]);
                     Assert.StartsWith("Geri yükleme işlemi tamamlandı.", ui.Said.Last());
-                    var status = ConnectionTests.Status();
+                    var status = Ui.Call("status");
                     Assert.Equal(port, Wire.Int(Wire.Obj(status["settings"]), "port"));
                     Assert.Equal("pending", Wire.Str(Wire.Obj(Wire.Rows(Wire.Obj(status["gateway"]), "devices")[0]), "state"));
                     Assert.Contains("name=EvviTro Gateway LAN", ui.Rules());
-                    Assert.Contains("name=EvviTro Gateway TLS\tdir=in\taction=allow\tprogram=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") + "\tprotocol=TCP\tlocalport=" + port, ui.Rules());
+                    Assert.Contains("name=EvviTro Gateway TLS\tdir=in\taction=allow\tprogram=" + Ui.Node + "\tprotocol=TCP\tlocalport=" + port, ui.Rules());
                 });
             }
         }

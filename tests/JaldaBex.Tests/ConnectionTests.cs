@@ -10,8 +10,6 @@ namespace JaldaBex.Tests
 {
     public class ConnectionTests
     {
-        internal static Dictionary<string, object> Status() { return Wire.Obj(Wire.Obj(Wire.Json.DeserializeObject(Wire.Call("status", new { })))["result"]); }
-
         internal static string Enabled(int port, string more = "") { return Ui.Authorized.TrimEnd('}') + ",\"enabled\":true,\"settings\":{\"endpoint\":\"https://gecit.deneme.example:" + port + "\",\"port\":" + port + "}" + more + "}"; }
 
         [Fact]
@@ -77,11 +75,11 @@ namespace JaldaBex.Tests
                     await ui.Click("Ayarları uygula ve geçidi başlat");
                     Assert.StartsWith("Geçit çalışıyor.", ui.Said[1]);
                     Assert.StartsWith("● Geçit çalışıyor", ui.Text("health"));
-                    var settings = Wire.Obj(Status()["settings"]);
+                    var settings = Wire.Obj(Ui.Call("status")["settings"]);
                     Assert.Equal("https://gecit.deneme.example:50443", Wire.Str(settings, "endpoint"));
                     Assert.Equal(port, Wire.Int(settings, "port"));
-                    Assert.Contains("name=EvviTro Gateway TLS\tdir=in\taction=allow\tprogram=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") + "\tprotocol=TCP\tlocalport=" + port, ui.Rules());
-                    Assert.Contains("name=EvviTro Gateway STUN\tdir=in\taction=allow\tprogram=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") + "\tprotocol=UDP\tlocalport=" + port, ui.Rules());
+                    Assert.Contains("name=EvviTro Gateway TLS\tdir=in\taction=allow\tprogram=" + Ui.Node + "\tprotocol=TCP\tlocalport=" + port, ui.Rules());
+                    Assert.Contains("name=EvviTro Gateway STUN\tdir=in\taction=allow\tprogram=" + Ui.Node + "\tprotocol=UDP\tlocalport=" + port, ui.Rules());
                 });
         }
 
@@ -93,7 +91,7 @@ namespace JaldaBex.Tests
                 {
                     await ui.Click("Geçidi durdur");
                     Assert.StartsWith("Geçit durdurulsun mu?", ui.Said[0]);
-                    Assert.False(Wire.Flag(Wire.Obj(Status()["gateway"]), "enabled"));
+                    Assert.False(Wire.Flag(Wire.Obj(Ui.Call("status")["gateway"]), "enabled"));
                     Assert.StartsWith("● Hizmet etkin · Geçit durduruldu", ui.Text("health"));
                 });
         }

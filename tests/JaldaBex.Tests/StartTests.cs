@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Xunit;
 
 namespace JaldaBex.Tests
@@ -48,7 +47,7 @@ namespace JaldaBex.Tests
                 console.StandardInput.WriteLine();
                 Assert.True(console.WaitForExit(20000));
             }
-            Assert.ThrowsAny<Exception>(() => Wire.Call("status", new { }));
+            Assert.ThrowsAny<Exception>(() => Ui.Call("status"));
         }
 
         [Fact]
@@ -79,10 +78,10 @@ namespace JaldaBex.Tests
                 Wire.Port = "4315";
                 Assert.Equal(0, Ui.Program("--install-service"));
                 Assert.Contains("--service", File.ReadAllText(Path.Combine(ui.File("sc"), "JaldaBex.service")));
-                Assert.Contains("name=EvviTro Gateway LAN\tdir=in\taction=allow\tprogram=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe") + "\tprotocol=TCP\tlocalport=4315\tremoteip=localsubnet", ui.Rules());
+                Assert.Contains("name=EvviTro Gateway LAN\tdir=in\taction=allow\tprogram=" + Ui.Node + "\tprotocol=TCP\tlocalport=4315\tremoteip=localsubnet", ui.Rules());
                 Ui.Answering();
                 Assert.Equal(0, Ui.Program("--stop-service"));
-                Assert.ThrowsAny<Exception>(() => Wire.Call("status", new { }));
+                Assert.ThrowsAny<Exception>(() => Ui.Call("status"));
 
                 Assert.Equal(0, Ui.Program("--configure-lan-firewall"));
                 Assert.Single(ui.Rules().Trim().Split('\n'));

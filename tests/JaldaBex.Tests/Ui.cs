@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -27,7 +26,7 @@ namespace JaldaBex.Tests
         internal const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         internal const string Licensed = "{\"licensed\":true,\"institution\":\"Deneme Kurumu\"}";
         internal const string Authorized = "{\"licensed\":true,\"authorized\":true,\"institution\":\"Deneme Kurumu\"}";
-        internal static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JaldaBex.exe");
+        internal static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JaldaBex.exe"), Node = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "node.exe");
         internal readonly string Data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jaldabex-" + Guid.NewGuid().ToString("N"))).FullName;
         internal readonly List<string> Said = new List<string>();
         internal readonly Queue<object> Answers = new Queue<object>();
@@ -82,13 +81,18 @@ namespace JaldaBex.Tests
         internal void Stop() { engine.Dispose(); }
 
         /// <summary>
+        /// Calls the gateway off the panel's thread, as the panel does, and returns the result.
+        /// </summary>
+        internal static Dictionary<string, object> Call(string name, object data = null) { return Wire.Obj(Wire.Obj(Wire.Json.DeserializeObject(Task.Run(() => Wire.Call(name, data ?? new { })).Result))["result"]); }
+
+        /// <summary>
         /// Waits until the gateway answers status.
         /// </summary>
         internal static void Answering()
         {
             for (int i = 0; ; i++)
             {
-                try { Wire.Call("status", new { }); return; }
+                try { Call("status"); return; }
                 catch (Exception) when (i < 100) { Thread.Sleep(200); }
             }
         }
@@ -110,7 +114,14 @@ namespace JaldaBex.Tests
         {
             SynchronizationContext context = null;
             var ready = new ManualResetEventSlim();
-            var thread = new Thread(() => { context = new WindowsFormsSynchronizationContext(); ready.Set(); Application.Run(); }) { IsBackground = true };
+            var thread = new Thread(() =>
+            {
+                // Installed before the loop runs, as a program's first form installs it; else Mono's loop keeps a plain context.
+                context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
@@ -124,7 +135,6 @@ namespace JaldaBex.Tests
             Use();
             loop.Post(delegate
             {
-                SynchronizationContext.SetSynchronizationContext(loop);
                 Panel = new Panel(preview);
                 var answerer = new System.Windows.Forms.Timer { Interval = 100 };
                 answerer.Tick += delegate { Answer(); };
@@ -174,9 +184,11 @@ namespace JaldaBex.Tests
             }
         }
 
+        readonly HashSet<Form> answered = new HashSet<Form>();
+
         void Answer()
         {
-            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f != Panel && f.Visible).ToArray())
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f != Panel && f.Visible && answered.Add(f)).ToArray())
             {
                 var type = form.GetType();
                 if (type.Name == "MessageBoxForm")
