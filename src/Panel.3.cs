@@ -54,17 +54,17 @@ namespace JaldaBex
         /// <summary>
         /// A cancelled dialog sends no command.
         /// </summary>
-        async Task SaveCommand(string name, string filter, string fileName, string message) { SaveFileDialog dialog=new SaveFileDialog(); dialog.Filter=filter; dialog.FileName=fileName; if(dialog.ShowDialog(this)==DialogResult.OK) await Run(name, new{path=dialog.FileName}, message); }
+        async Task SaveCommand(string name, string filter, string fileName, string message) { using(SaveFileDialog dialog=new SaveFileDialog()) { dialog.Filter=filter; dialog.FileName=fileName; if(dialog.ShowDialog(this)==DialogResult.OK) await Run(name, new{path=dialog.FileName}, message); } }
         /// <summary>
         /// startup.Checked is read before the change: checked sends disable and stops the service,
         /// unchecked sends enable and starts it. Service-control errors are ignored so the status
         /// still refreshes.
         /// </summary>
-        async Task ToggleStart() { if(busy) return; busy=true; try { await Call(startup.Checked ? "autostart" + ":disable" : "autostart" + ":enable", new{}); try { ServiceController controller=new ServiceController("JaldaBex"); if(startup.Checked) { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } else if(controller.Status==ServiceControllerStatus.Stopped) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } catch { } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); busy=false;} finally { busy=false; }}
+        async Task ToggleStart() { if(busy) return; busy=true; try { await Call(startup.Checked ? "autostart" + ":disable" : "autostart" + ":enable", new{}); try { using(ServiceController controller=new ServiceController("JaldaBex")) { if(startup.Checked) { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } else if(controller.Status==ServiceControllerStatus.Stopped) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } } catch { } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); busy=false;} finally { busy=false; }}
         /// <summary>
         /// WaitForStatus throws after 15 seconds without reaching the state, and the catch reports
         /// it.
         /// </summary>
-        async Task ControlService(bool start) { if(busy) return; busy=true; try { ServiceController controller=new ServiceController("JaldaBex"); if(start) { if(controller.Status!=ServiceControllerStatus.Running) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } else { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); busy=false;} finally { busy=false; }}
+        async Task ControlService(bool start) { if(busy) return; busy=true; try { using(ServiceController controller=new ServiceController("JaldaBex")) { if(start) { if(controller.Status!=ServiceControllerStatus.Running) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } else { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); busy=false;} finally { busy=false; }}
     }
 }

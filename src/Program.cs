@@ -226,9 +226,10 @@ namespace JaldaBex
                     service.Refresh();
                     if (enable)
                     {
-                        // Start is called only from Stopped. A pending state is just waited on.
-                        // WaitForStatus throws after 25 seconds, and that exception propagates out
-                        // of Task.Run to the caller.
+                        // A stop in progress is waited out first, so Start is still called. Any
+                        // other pending state is just waited on. WaitForStatus throws after 25
+                        // seconds, and that exception propagates out of Task.Run to the caller.
+                        if (service.Status == ServiceControllerStatus.StopPending) service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(25));
                         if (service.Status == ServiceControllerStatus.Stopped) service.Start();
                         service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(25));
                     }
