@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace JaldaBex

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ServiceProcess;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace JaldaBex {
     internal sealed partial class Panel : Form {

@@ -4,7 +4,6 @@ using System.IO;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace JaldaBex

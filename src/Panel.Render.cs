@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace JaldaBex

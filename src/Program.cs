@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.ServiceProcess;
 using System.Drawing;
