@@ -170,9 +170,9 @@ namespace JaldaBex
                     // Reads the status afresh after the restart. The restore counts as failed
                     // unless lastRestore carries an ok flag.
                     current=await Call("status",new{});
-                    Dictionary<string,object> status=Wire.Obj(current.ContainsKey("maintenance")?current["maintenance"]:null);
-                    Dictionary<string,object> verified=Wire.Obj(status.ContainsKey("lastRestore")?status["lastRestore"]:null);
-                    if(!Wire.Flag(verified,"ok"))throw new IOException("Geri yükleme doğrulanamadı. Önceki dosyalar geri alınmış olabilir; hizmet günlüklerini kontrol edin.");
+                    Dictionary<string,object> maintenance=Wire.Obj(current.ContainsKey("maintenance")?current["maintenance"]:null);
+                    Dictionary<string,object> lastRestore=Wire.Obj(maintenance.ContainsKey("lastRestore")?maintenance["lastRestore"]:null);
+                    if(!Wire.Flag(lastRestore,"ok"))throw new IOException("Geri yükleme doğrulanamadı. Önceki dosyalar geri alınmış olabilir; hizmet günlüklerini kontrol edin.");
                     // Firewall rules are reapplied only after the restore has been verified.
                     await RestoreFirewallRules();
                     MessageBox.Show(this,"Geri yükleme işlemi tamamlandı. Bağlantı, cihaz onayları ve mobil eşleştirme durumunu kontrol edin.",Text,MessageBoxButtons.OK,MessageBoxIcon.Information);

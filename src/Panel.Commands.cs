@@ -14,7 +14,7 @@ namespace JaldaBex
         async void SaveEnrollmentClick(object sender, EventArgs e) { await SaveEnrollment(false); }
         async void RemoveEnrollmentClick(object sender, EventArgs e) { await SaveEnrollment(true); }
         async void ApproveClick(object sender, EventArgs e) { await Decide(true); }
-        async void RejectClick(object sender, EventArgs e) { await Decide(false); }
+        async void RevokeClick(object sender, EventArgs e) { await Decide(false); }
         async void ForgetClick(object sender, EventArgs e) { await Forget(); }
         async void StartServiceClick(object sender, EventArgs e) { await Toggle(true); }
         async void StopServiceClick(object sender, EventArgs e) { await Toggle(false); }

@@ -87,7 +87,7 @@ namespace JaldaBex
             await ExportGatewayBackup(false);
         }
 
-        async void BackupDecrypted()
+        async void BackupMigration()
         {
             await ExportGatewayBackup(true);
         }

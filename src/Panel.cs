@@ -81,7 +81,7 @@ namespace JaldaBex
             LabelAt(connection,"Kuruma katılım",24,22,860,30,15F,true,navy);
             LabelAt(connection,"Kurum ağındaki lisanslı bir EvviTro bilgisayarının yerel IP adresiyle bağlanabilirsiniz.",24,60,930,46,10F,false,blue);
             address=Input(connection,"",24,109,620);
-            join=ButtonAt(connection,"Kurum ağına katıl",664,107,280,42,true); join.Click+=JoinAuthority;
+            join=ButtonAt(connection,"Kurum ağına katıl",664,107,280,42,true); join.Click+=JoinInstitution;
             notice=LabelAt(connection,"Henüz kurum ağına katılmadı.",24,166,920,47,10F,true,blue);
             request=ButtonAt(connection,"1  Yetki isteğini kaydet",24,224,440,42,false); request.Click+=SaveRequestClicked;
             authorize=ButtonAt(connection,"2  Yönetici yetki dosyasını seç",484,224,460,42,false); authorize.Click+=ImportAuthorityClicked;
@@ -91,7 +91,7 @@ namespace JaldaBex
             LabelAt(connection,"Sunucuda dinleme portu",694,345,250,26,10F,false,blue);
             endpoint=Input(connection,"https://gecit.kurum.gov.tr:44443",24,376,650);
             port=Input(connection,"44443",694,376,250);
-            start=ButtonAt(connection,"Ayarları uygula ve geçidi başlat",24,435,440,44,true); start.Click+=EnableDevice;
+            start=ButtonAt(connection,"Ayarları uygula ve geçidi başlat",24,435,440,44,true); start.Click+=StartGateway;
             stop=ButtonAt(connection,"Geçidi durdur",484,435,200,44,false); stop.Click+=DisableClick;
             export=ButtonAt(connection,"Bağlantı dosyası oluştur",704,435,240,44,false); export.Click+=ExportClick;
             LabelAt(connection,"EvviTro ve geçit aynı PC’de çalışabilir. Yerel portlar otomatik ayrılır: istemci 4311, geçit 4315.",24,498,920,52,10F,false,blue);
@@ -140,7 +140,7 @@ namespace JaldaBex
             // Inside a FlowLayoutPanel the 0,0 positions are ignored. The buttons are placed left
             // to right in the order they are added, followed by the checkbox.
             approveDevice=ButtonAt(approvalActions,"Seçili cihazı onayla",0,0,290,44,true);approveDevice.Name="ApproveDevice";approveDevice.Click+=ApproveClick;
-            revokeDevice=ButtonAt(approvalActions,"Erişimi kaldır",0,0,230,44,false);revokeDevice.Name="RevokeDevice";revokeDevice.ForeColor=Color.FromArgb(170,39,63);revokeDevice.Click+=RejectClick;
+            revokeDevice=ButtonAt(approvalActions,"Erişimi kaldır",0,0,230,44,false);revokeDevice.Name="RevokeDevice";revokeDevice.ForeColor=Color.FromArgb(170,39,63);revokeDevice.Click+=RevokeClick;
             forgetDevice=ButtonAt(approvalActions,"Listeden temizle",0,0,200,44,false);forgetDevice.Name="ForgetDevice";forgetDevice.Click+=ForgetClick;
             showArchived=new CheckBox{Text="Temizlenenleri göster",AutoSize=true,Margin=new Padding(12,12,0,0)}; approvalActions.Controls.Add(showArchived);
             showArchived.CheckedChanged+=delegate{Render();};
