@@ -28,7 +28,7 @@ namespace JaldaBex
         /// Runs the gateway call off the UI thread. A reply without a true "ok" becomes an
         /// IOException carrying the reply's "error" text, and only the "result" object is returned.
         /// </summary>
-        async Task<Dictionary<string, object>> Call(string name, object data) { string message = await Task.Run(() => Wire.Call(name, data)); object d = Wire.Json.DeserializeObject(message); Dictionary<string, object> o = Wire.Obj(d); if(!Wire.Flag(o, "ok")) throw new IOException(Wire.Str(o, "error")); return Wire.Obj(o["result"]); }
+        async Task<Dictionary<string, object>> Call(string name, object data) { var reply = Wire.Obj(Wire.Json.DeserializeObject(await Task.Run(() => Wire.Call(name, data)))); if(!Wire.Flag(reply, "ok")) throw new IOException(Wire.Str(reply, "error")); return Wire.Obj(reply["result"]); }
         /// <summary>
         /// Shows errors in a message box instead of rethrowing them, and always clears busy
         /// afterwards. An empty message skips the success box.
@@ -58,11 +58,11 @@ namespace JaldaBex
         /// unchecked sends enable and starts it. Service-control errors are ignored so the status
         /// still refreshes.
         /// </summary>
-        async Task ToggleStart() { if(busy) return; busy=true; try { await Call(startup.Checked ? "autostart" + ":disable" : "autostart" + ":enable", new{}); try { using(ServiceController controller=new ServiceController("JaldaBex")) { if(startup.Checked) { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } else if(controller.Status==ServiceControllerStatus.Stopped) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } } catch { } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); busy=false;} finally { busy=false; }}
+        async Task ToggleStart() { if(busy) return; busy=true; try { await Call(startup.Checked ? "autostart:disable" : "autostart:enable", new{}); try { using(ServiceController controller=new ServiceController("JaldaBex")) { if(startup.Checked) { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } else if(controller.Status==ServiceControllerStatus.Stopped) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } } catch { } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); } finally { busy=false; }}
         /// <summary>
         /// WaitForStatus throws after 15 seconds without reaching the state, and the catch reports
         /// it.
         /// </summary>
-        async Task ControlService(bool start) { if(busy) return; busy=true; try { using(ServiceController controller=new ServiceController("JaldaBex")) { if(start) { if(controller.Status!=ServiceControllerStatus.Running) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } else { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); busy=false;} finally { busy=false; }}
+        async Task ControlService(bool start) { if(busy) return; busy=true; try { using(ServiceController controller=new ServiceController("JaldaBex")) { if(start) { if(controller.Status!=ServiceControllerStatus.Running) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15)); } } else { if(controller.Status!=ServiceControllerStatus.Stopped) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15)); } } } await RefreshStatus(); } catch(Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); } finally { busy=false; }}
     }
 }

@@ -35,8 +35,7 @@ namespace JaldaBex
 
         async Task Forget()
         {
-            Dictionary<string, object> device;
-            device = SelectedDevice();
+            var device = SelectedDevice();
             if (device.Count == 0 || Wire.Flag(device, "archived")) return;
             if (MessageBox.Show(this, "Seçili cihazın erişimi kaldırılıp kayıt listeden temizlenecek. Devam edilsin mi?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             await Run("forget", new { device_id = Wire.Str(device, "id") }, "");
