@@ -10,8 +10,8 @@ using System.Windows.Forms;
 namespace JaldaBex {
     internal sealed partial class Panel : Form {
         void RenderBackupStatus(){
-            if(backupStatus==null)return;var maintenance=Wire.Obj(current.ContainsKey("maintenance")?current["maintenance"]:null);var auto=Wire.Obj(maintenance.ContainsKey("automaticBackup")?maintenance["automaticBackup"]:null);var retired=Wire.Flag(maintenance,"retired");var admin=Wire.Flag(current,"authorized");var autoRunning=Wire.Flag(auto,"running");
-            backupCreate.Enabled=!busy&&!autoRunning&&admin&&!retired;moveExport.Enabled=!busy&&!autoRunning&&admin&&!retired;backupRestore.Enabled=!busy&&!autoRunning&&!retired;moveRequest.Enabled=!busy&&!autoRunning&&!retired&&!Wire.Flag(current,"licensed");moveDownload.Enabled=!busy&&retired;
+            if(backupStatus==null)return;var maintenance=Wire.Obj(current.ContainsKey("maintenance")?current["maintenance"]:null);var auto=Wire.Obj(maintenance.ContainsKey("automaticBackup")?maintenance["automaticBackup"]:null);var retired=Wire.Flag(maintenance,"retired");var authorized=Wire.Flag(current,"authorized");var autoRunning=Wire.Flag(auto,"running");
+            backupCreate.Enabled=!busy&&!autoRunning&&authorized&&!retired;moveExport.Enabled=!busy&&!autoRunning&&authorized&&!retired;backupRestore.Enabled=!busy&&!autoRunning&&!retired;moveRequest.Enabled=!busy&&!autoRunning&&!retired&&!Wire.Flag(current,"licensed");moveDownload.Enabled=!busy&&retired;
             if(retired){backupStatus.Text="Bu kaynak sunucu taşındı ve devre dışı. Yeni sunucuyu kullanın. Hazır taşıma yedeğini yeniden kaydedebilirsiniz.";backupStatus.ForeColor=green;}
             else if(Wire.Flag(maintenance,"closed")){backupStatus.Text="Bakım tamamlandı. Hizmetin yeniden başlaması bekleniyor.";backupStatus.ForeColor=blue;}
             else {backupStatus.Text="Yedek alma ve geri yükleme kısa geçit kesintisi oluşturur. Yerel PC iletişimi bağımsız sürer.";backupStatus.ForeColor=blue;}
